@@ -1,0 +1,7 @@
+using System.Net;
+
+namespace RCONPlugin {
+	public interface IRconAuthProvider {
+		bool Validate(string password, IPEndPoint source);
+	}
+}

@@ -1,0 +1,69 @@
+using System;
+using System.IO;
+using System.Text;
+
+namespace RCONPlugin {
+    public class QuakeRconPacket : EventArgs, IRconPacket {
+        public string Body { get; set; }
+        public enum PacketTypes { rcon }
+        public PacketTypes PacketType { get; set; } = PacketTypes.rcon;
+        internal string Password { get; set; }
+
+        public byte[] GetBytes() {
+            return GetMessage(
+                this.Body,
+                this.Password,
+                this.PacketType
+            );
+        }
+
+        public override string ToString() {
+            return this.Body;
+        }
+
+        public static byte[] GetMessage(string Body, string Password, PacketTypes PacketType) {
+            // Format: "00000000 72 63 6F 6E 20 70 61 73 73 77 6F 72 64 20 63 6F 6D 6D 61 6E 64" -> "rcon password command"
+            byte[] messageContent = Encoding.ASCII.GetBytes($"{PacketType} \"{Body}\"");
+            byte[] passwordBytes = Encoding.ASCII.GetBytes(Password);
+            byte[] returnBytes = new byte[messageContent.Length + passwordBytes.Length + 11L]; // 4 (Int32 MessageSequence) + 5 ("rcon ") + 1 (Space) + 1 (Null Byte);
+
+            using (BinaryWriter bw = new BinaryWriter(new MemoryStream(returnBytes))) {
+                // write Int32 message sequence (0 here)
+                bw.Write((byte)0);
+                bw.Write((byte)0);
+                bw.Write((byte)0);
+                bw.Write((byte)0);
+
+                // write "rcon " followed by the password
+                bw.Write((byte)0x72);
+                bw.Write((byte)0x63);
+                bw.Write((byte)0x6F);
+                bw.Write((byte)0x6E);
+                bw.Write((byte)0x20);
+                bw.Write(passwordBytes);
+
+                // Write body
+                bw.Write((byte)0x20);
+                bw.Write(messageContent);
+                bw.Write((byte)0);
+                bw.Flush();
+
+                return returnBytes;
+            }
+        }
+
+        public static QuakeRconPacket Parse(byte[] buffer) {
+            if (buffer == null || buffer.Length == 0) {
+                return null;
+            }
+
+            // Format: 00000000 6E 24 70 50 72 69 6E 74 20 46 72 61 6D 65 20 33 30
+            string message = Encoding.ASCII.GetString(buffer, 4, buffer.Length - 4).Trim();
+
+            return new QuakeRconPacket() {
+                PacketType = PacketTypes.rcon,
+                Body = message
+            };
+        }
+    }
+}
