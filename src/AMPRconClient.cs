@@ -42,7 +42,7 @@ namespace RCONPlugin
         public async Task Connect(IPAddress hostname, int port, string password, CancellationToken startupCancelToken, string username)
         {
             var r = new Regex(@"^(.+?)@(.+)$");
-            var match = r.Match(hostname.ToString());
+            var match = r.Match($"{username}@{hostname}");
 
             internalCancellationTokenSource = new CancellationTokenSource();
             var InternalToken = internalCancellationTokenSource.Token;

@@ -35,6 +35,7 @@ namespace RCONPlugin {
                     EnableRCONS = settings.Server.UseRCONSecureExtension,
                     RCONSCertificatePath = settings.Server.RCONSCertificatePath,
                     RCONSCertificatePassword = settings.Server.RCONSCertificatePassword,
+                    RequireSecureConnection = settings.Server.RequireSecureConnection,
                     AuthProvider = new AMPRCONAuthProvider(auth, log),
                     ConformantMode = settings.Server.RCONConformantMode
                 };

@@ -5,7 +5,7 @@ using System.Text;
 namespace RCONPlugin {
     public class QuakeRconPacket : EventArgs, IRconPacket {
         public string Body { get; set; }
-        public enum PacketTypes { rcon }
+        public enum PacketTypes { getstatus, getinfo, getchallenge, connect, rcon }
         public PacketTypes PacketType { get; set; } = PacketTypes.rcon;
         internal string Password { get; set; }
 
@@ -22,28 +22,16 @@ namespace RCONPlugin {
         }
 
         public static byte[] GetMessage(string Body, string Password, PacketTypes PacketType) {
-            // Format: "00000000 72 63 6F 6E 20 70 61 73 73 77 6F 72 64 20 63 6F 6D 6D 61 6E 64" -> "rcon password command"
-            byte[] messageContent = Encoding.ASCII.GetBytes($"{PacketType} \"{Body}\"");
-            byte[] passwordBytes = Encoding.ASCII.GetBytes(Password);
-            byte[] returnBytes = new byte[messageContent.Length + passwordBytes.Length + 11L]; // 4 (Int32 MessageSequence) + 5 ("rcon ") + 1 (Space) + 1 (Null Byte);
+            // Format: "FF FF FF FF 72 63 6F 6E 20 70 61 73 73 77 6F 72 64 20 63 6F 6D 6D 61 6E 64 00" -> "rcon password command"
+            byte[] messageContent = Encoding.ASCII.GetBytes($"{PacketType} {Password} {Body}");
+            byte[] returnBytes = new byte[messageContent.Length + 5L]; // 4 + 1;
 
             using (BinaryWriter bw = new BinaryWriter(new MemoryStream(returnBytes))) {
-                // write Int32 message sequence (0 here)
-                bw.Write((byte)0);
-                bw.Write((byte)0);
-                bw.Write((byte)0);
-                bw.Write((byte)0);
-
-                // write "rcon " followed by the password
-                bw.Write((byte)0x72);
-                bw.Write((byte)0x63);
-                bw.Write((byte)0x6F);
-                bw.Write((byte)0x6E);
-                bw.Write((byte)0x20);
-                bw.Write(passwordBytes);
-
-                // Write body
-                bw.Write((byte)0x20);
+                // write quake connectionless prefix
+                bw.Write((byte)0xFF);
+                bw.Write((byte)0xFF);
+                bw.Write((byte)0xFF);
+                bw.Write((byte)0xFF);
                 bw.Write(messageContent);
                 bw.Write((byte)0);
                 bw.Flush();

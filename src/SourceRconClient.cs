@@ -328,7 +328,7 @@ public class SourceRconClient : IRconClient
                 DataReceived?.InvokeSafe(this, packet);
                 RConDataReceived?.InvokeSafe(this, packet);
 
-                if (packet.Type == SourceRconPacket.PacketType.ResponseValue && !Disconnecting)
+                if (packet.Type == SourceRconPacket.PacketType.Response_Value && !Disconnecting)
                     Response?.InvokeSafe(this, packet);
 
                 if (packet.Type == SourceRconPacket.PacketType.ExecCommandOrAuthResponse && !Disconnecting)

@@ -135,7 +135,7 @@ namespace RCONPlugin
 			if (data.Length >= BasePacketSize)
 			{
 				var packetSize = BitConverter.ToInt32(data, 0);
-				if (packetSize >= BasePacketSize && packetSize >= data.Length)
+				if (packetSize >= BasePacketSize && packetSize + 4 >= data.Length)
 				{
 					return TryParse(data.Skip(4).ToArray(), out packet);
 				}

@@ -92,8 +92,9 @@ namespace RCONPlugin
 				return;
 			}
 			// The listener is passed as state so the callback can finish the accept on the same
-			// instance.
-			tcp.BeginAcceptTcpClient(HandleNextClient, tcp);
+			// instance. An accept that completes at once runs its callback on the calling thread, so
+			// it starts from the pool, or a waiting client would block the read loop of the last one.
+			System.Threading.Tasks.Task.Run(() => tcp.BeginAcceptTcpClient(HandleNextClient, tcp));
 		}
 
 		public void Broadcast(SourceRconPacket packet)
@@ -107,6 +108,11 @@ namespace RCONPlugin
 
 		private void HandleNextClient(IAsyncResult result)
 		{
+			// Stop ends the pending accept with this callback; the stopped listener can't finish it.
+			if (!listening)
+			{
+				return;
+			}
 			TcpClient callback = (result.AsyncState as TcpListener).EndAcceptTcpClient(result);
 			NetworkStream inputStream = callback.GetStream();
 			System.IO.Stream ReadStream = inputStream; // Only switches in RCONS
@@ -237,10 +243,11 @@ namespace RCONPlugin
 			// The true argument leaves the NetworkStream open when the SslStream is disposed.
 			SslStream ssl = new SslStream(OriginalStream, true);
 			X509Certificate cert = new X509Certificate(RCONSCertificatePath, RCONSCertificatePassword); // Parse certificate
+			// The client starts its TLS handshake once it reads Upgrade_Accepted.
+			session.Upgrade(ssl);
 			// Blocks this client's read loop until the TLS handshake completes; if it throws, the
 			// exception reaches the read loop's catch and the session ends.
 			ssl.AuthenticateAsServer(cert);
-			session.Upgrade(ssl);
 			return ssl;
 		}
 

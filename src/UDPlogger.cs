@@ -65,7 +65,16 @@ namespace RCONPlugin
 			listening = true;
 			while (listening)
 			{
-				var result = await listener.ReceiveAsync();
+				UdpReceiveResult result;
+				try
+				{
+					result = await listener.ReceiveAsync();
+				}
+				catch (Exception) when (!listening)
+				{
+					// Dispose closed the socket under the pending receive.
+					return;
+				}
 				LogPacket receivedMessage = new LogPacket(result.Buffer);
 				MessageReceived.InvokeSafe(this, receivedMessage.Message.Trim());
 			}
@@ -78,9 +87,9 @@ namespace RCONPlugin
 			}
 			if (disposing)
 			{
+				listening = false;
 				listener.Close();
 				listener = null;
-				listening = false;
 				ListeningPort = 0;
 				ListeningIP = null;
 				MessageReceived = null;

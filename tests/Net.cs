@@ -1,0 +1,83 @@
+/*
+ * Test helpers: a free loopback port, Source RCON frames written and read over a raw stream, and
+ * waiting for an event with a time limit.
+ */
+using RCONPlugin;
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+
+namespace Tests
+{
+	internal static class Net
+	{
+		public static int FreePort()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
+
+		public static NetworkStream Connect(int port)
+		{
+			var client = new TcpClient();
+			client.Connect(IPAddress.Loopback, port);
+			NetworkStream stream = client.GetStream();
+			stream.ReadTimeout = 5000;
+			return stream;
+		}
+
+		public static void Write(Stream stream, SourceRconPacket.PacketType type, string body, int id = 1)
+		{
+			stream.Write(new SourceRconPacket(type, body) { ID = id }.GetBytes());
+		}
+
+		/// <summary>
+		/// The next packet, or null once the server has closed the connection.
+		/// </summary>
+		public static SourceRconPacket Read(Stream stream)
+		{
+			var length = new byte[4];
+			try
+			{
+				stream.ReadExactly(length);
+			}
+			catch (IOException ex) when (ex is EndOfStreamException || (ex.InnerException as SocketException)?.SocketErrorCode == SocketError.ConnectionReset)
+			{
+				return null;
+			}
+			var data = new byte[BitConverter.ToInt32(length)];
+			stream.ReadExactly(data);
+			Assert.True(SourceRconPacket.TryParse(data, out SourceRconPacket packet));
+			return packet;
+		}
+
+		/// <summary>
+		/// Reads packets until one has the body, and fails if none comes in time.
+		/// </summary>
+		public static void ReadUntil(Stream stream, string body)
+		{
+			while (Read(stream)?.Body is string received)
+			{
+				if (received == body)
+				{
+					return;
+				}
+			}
+			Assert.Fail($"Connection closed before \"{body}\" came");
+		}
+
+		/// <summary>
+		/// The task's result, or a failure if it does not come in time.
+		/// </summary>
+		public static async Task<T> Within<T>(Task<T> task, int seconds = 10)
+		{
+			Assert.True(await Task.WhenAny(task, Task.Delay(seconds * 1000)) == task, "timed out");
+			return await task;
+		}
+	}
+}

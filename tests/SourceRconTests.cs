@@ -1,0 +1,163 @@
+using Example;
+using ModuleShared;
+using RCONPlugin;
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading;
+using System.Threading.Tasks;
+using static RCONPlugin.SourceRconPacket;
+
+namespace Tests
+{
+	public class SourceRconTests
+	{
+		/// <summary>
+		/// Loads PluginMain the way the panel does, around a shell, with the example's sign-in
+		/// stand-in accepting inst1:secret.
+		/// </summary>
+		private static ProcessApplication StartPlugin(string settings)
+		{
+			string path = Path.GetTempFileName();
+			File.WriteAllText(path, $"{{ \"Server\": {{ \"EnableRCONPassthrough\": true, \"ServerIPBinding\": \"127.0.0.1\", {settings} }} }}");
+			var app = new ProcessApplication("sh", Array.Empty<string>());
+			new PluginMain(new TokenAuthProvider("inst1", "secret"), new JsonConfigSerializer(path), app, Utilities.DefaultLogger).Init(out _);
+			return app;
+		}
+
+		private static SourceRconServer StartServer(out int port)
+		{
+			port = Net.FreePort();
+			var server = new SourceRconServer { IPBinding = IPAddress.Loopback, Port = port, Password = "pw" };
+			server.CommandExecuted += (s, e) => e.Session.ReplyToPacket(e.Packet, $"ran {e.Packet.Body}");
+			server.Start();
+			return server;
+		}
+
+		[Fact]
+		public void PassthroughRunsCommandsOnTheApplicationAndBroadcastsItsOutput()
+		{
+			int port = Net.FreePort();
+			using ProcessApplication app = StartPlugin($"\"ServerPort\": {port}");
+			using NetworkStream good = Net.Connect(port);
+			using NetworkStream wrong = Net.Connect(port);
+
+			Net.Write(good, PacketType.Auth, "inst1:secret", 7);
+			SourceRconPacket accepted = Net.Read(good);
+			Assert.Equal((7, PacketType.ExecCommandOrAuthResponse), (accepted.ID, accepted.Type));
+			Net.Write(wrong, PacketType.Auth, "inst1:guess", 8);
+			Assert.Equal(-1, Net.Read(wrong).ID);
+
+			Net.Write(good, PacketType.ExecCommandOrAuthResponse, "echo hello");
+			Net.ReadUntil(good, "hello");
+			Thread.Sleep(300);
+			Assert.False(wrong.DataAvailable);
+		}
+
+		[Fact]
+		public void SecurePassthroughUpgradesToTlsAndRefusesPlainLogins()
+		{
+			string pfx = Path.Combine(Path.GetTempPath(), $"rcons-{Guid.NewGuid():N}.pfx");
+			using (RSA rsa = RSA.Create(2048))
+			{
+				var request = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+				using X509Certificate2 certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+				File.WriteAllBytes(pfx, certificate.Export(X509ContentType.Pfx, "certpw"));
+			}
+			int port = Net.FreePort();
+			using ProcessApplication app = StartPlugin($"\"ServerPort\": {port}, \"UseRCONSecureExtension\": true, \"RequireSecureConnection\": true, \"RCONSCertificatePath\": \"{pfx}\", \"RCONSCertificatePassword\": \"certpw\"");
+
+			using NetworkStream plain = Net.Connect(port);
+			Net.Write(plain, PacketType.Auth, "inst1:secret");
+			Assert.Null(Net.Read(plain));
+
+			using NetworkStream upgraded = Net.Connect(port);
+			Net.Write(upgraded, PacketType.Upgrade_Connection, "");
+			Assert.Equal(PacketType.Upgrade_Accepted, Net.Read(upgraded).Type);
+			using var tls = new SslStream(upgraded, false, (s, c, chain, errors) => true);
+			tls.AuthenticateAsClient("localhost");
+			Net.Write(tls, PacketType.Auth, "inst1:secret", 3);
+			Assert.Equal(3, Net.Read(tls).ID);
+			Net.Write(tls, PacketType.ExecCommandOrAuthResponse, "echo secure");
+			Net.ReadUntil(tls, "secure");
+
+			Assert.Throws<InvalidOperationException>(new SourceRconServer { RequireSecureConnection = true }.Start);
+		}
+
+		[Fact]
+		public void ServerClosesConnectionsThatSkipLoginOrFailItTooOften()
+		{
+			SourceRconServer server = StartServer(out int port);
+			int failures = 0;
+			server.AuthenticationFailure += (s, e) => Interlocked.Increment(ref failures);
+
+			using NetworkStream early = Net.Connect(port);
+			Net.Write(early, PacketType.ExecCommandOrAuthResponse, "status");
+			Assert.Null(Net.Read(early));
+
+			using NetworkStream guesser = Net.Connect(port);
+			for (int attempt = 1; attempt <= 6; attempt++)
+			{
+				// Each answer shows that the attempt before it left the connection open.
+				Net.Write(guesser, PacketType.Auth, "guess");
+				Assert.Equal(-1, Net.Read(guesser).ID);
+			}
+			Assert.Null(Net.Read(guesser));
+			Assert.Equal(6, failures);
+			server.Stop();
+		}
+
+		[Fact]
+		public void BroadcastReachesLoggedInSessionsOnly()
+		{
+			SourceRconServer server = StartServer(out int port);
+			int logins = 0;
+			server.AuthenticationSuccess += (s, e) => Interlocked.Increment(ref logins);
+			using NetworkStream member = Net.Connect(port);
+			using NetworkStream stranger = Net.Connect(port);
+			Net.Write(member, PacketType.Auth, "pw", 4);
+			Assert.Equal(4, Net.Read(member).ID);
+			Assert.Equal("Welcome User 4", Net.Read(member).Body);
+
+			server.Broadcast(new SourceRconPacket(PacketType.Response_Value, "news"));
+			Assert.Equal("news", Net.Read(member).Body);
+			Thread.Sleep(300);
+			Assert.False(stranger.DataAvailable);
+			Assert.Equal(1, logins);
+			server.Stop();
+		}
+
+		[Fact]
+		public void StopClosesTheListenerAndTheProcessGoesOn()
+		{
+			SourceRconServer server = StartServer(out int port);
+			server.Stop();
+			// Gives the pending accept's callback time to run.
+			Thread.Sleep(500);
+			Assert.Throws<SocketException>(() => Net.Connect(port));
+		}
+
+		[Fact]
+		public async Task ClientLogsInAndGetsTheReplyToAPacket()
+		{
+			SourceRconServer server = StartServer(out int port);
+			var client = new SourceRconClient { ConnectWaitDelayMs = 0, LoginWaitDelayMs = 100 };
+			var wrong = new SourceRconClient { ConnectWaitDelayMs = 0, LoginWaitDelayMs = 100 };
+			await Task.WhenAll(client.Connect(IPAddress.Loopback, port, "pw", CancellationToken.None),
+				wrong.Connect(IPAddress.Loopback, port, "guess", CancellationToken.None));
+			Assert.True(client.StartupCheck);
+			Assert.False(wrong.StartupCheck);
+			wrong.Disconnect();
+
+			var request = new SourceRconPacket(PacketType.ExecCommandOrAuthResponse, "status");
+			SourceRconPacket reply = await Net.Within(client.SendMessage(request));
+			Assert.Equal((request.ID, "ran status"), (reply.ID, reply.Body));
+			client.Disconnect();
+			server.Stop();
+		}
+	}
+}
