@@ -13,6 +13,16 @@ namespace Tests
 {
 	internal static class Net
 	{
+		/// <summary>
+		/// Many servers and clients that block pool threads share this one process; enough threads
+		/// keep a client's short waits, such as BattlEye's 500 ms for a login reply, from starving.
+		/// </summary>
+		[System.Runtime.CompilerServices.ModuleInitializer]
+		internal static void StartEnoughThreads()
+		{
+			System.Threading.ThreadPool.SetMinThreads(64, 64);
+		}
+
 		public static int FreePort()
 		{
 			var listener = new TcpListener(IPAddress.Loopback, 0);

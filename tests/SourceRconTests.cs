@@ -132,6 +132,34 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ServerClosesConnectionsThatDoNotLogInWithinTheWindow()
+		{
+			SourceRconServer server = StartServer(out int port);
+			using NetworkStream idle = Net.Connect(port);
+			idle.ReadTimeout = 15000;
+			var waited = System.Diagnostics.Stopwatch.StartNew();
+			Assert.Null(Net.Read(idle));
+			Assert.InRange(waited.Elapsed.TotalSeconds, 9, 12);
+			server.Stop();
+		}
+
+		[Fact]
+		public void ConformantModeReadsTheByteAfterEachPacket()
+		{
+			SourceRconServer server = StartServer(out int port);
+			server.ConformantMode = true;
+			using NetworkStream client = Net.Connect(port);
+			Net.Write(client, PacketType.Auth, "pw", 2);
+			client.WriteByte(0);
+			Assert.Equal(2, Net.Read(client).ID);
+			Net.ReadUntil(client, "Welcome User 2");
+			Net.Write(client, PacketType.ExecCommandOrAuthResponse, "status", 3);
+			client.WriteByte(0);
+			Assert.Equal("ran status", Net.Read(client).Body);
+			server.Stop();
+		}
+
+		[Fact]
 		public void StopClosesTheListenerAndTheProcessGoesOn()
 		{
 			SourceRconServer server = StartServer(out int port);
@@ -147,6 +175,10 @@ namespace Tests
 			SourceRconServer server = StartServer(out int port);
 			var client = new SourceRconClient { ConnectWaitDelayMs = 0, LoginWaitDelayMs = 100 };
 			var wrong = new SourceRconClient { ConnectWaitDelayMs = 0, LoginWaitDelayMs = 100 };
+			var authResponse = new TaskCompletionSource<SourceRconPacket>();
+			var response = new TaskCompletionSource<SourceRconPacket>();
+			client.ExecCommand += (s, packet) => authResponse.TrySetResult(packet);
+			client.Response += (s, packet) => (packet.Body == "ran posted" ? response : null)?.TrySetResult(packet);
 			await Task.WhenAll(client.Connect(IPAddress.Loopback, port, "pw", CancellationToken.None),
 				wrong.Connect(IPAddress.Loopback, port, "guess", CancellationToken.None));
 			Assert.True(client.StartupCheck);
@@ -156,6 +188,11 @@ namespace Tests
 			var request = new SourceRconPacket(PacketType.ExecCommandOrAuthResponse, "status");
 			SourceRconPacket reply = await Net.Within(client.SendMessage(request));
 			Assert.Equal((request.ID, "ran status"), (reply.ID, reply.Body));
+			Assert.Equal(0, (await Net.Within(authResponse.Task)).ID);
+
+			var posted = new SourceRconPacket(PacketType.ExecCommandOrAuthResponse, "posted");
+			await client.PostMessage(posted);
+			Assert.Equal(posted.ID, (await Net.Within(response.Task)).ID);
 			client.Disconnect();
 			server.Stop();
 		}

@@ -48,7 +48,7 @@ namespace GameServers
 				return;
 			}
 			JObject body = context.Request.HttpMethod == "POST" ? JObject.Parse(await new StreamReader(context.Request.InputStream).ReadToEndAsync()) : new JObject();
-			if (path == "/API/Core/Login" && context.Request.HttpMethod == "POST")
+			if (path == "/API/Core/Login")
 			{
 				bool success = (string)body["username"] == username && (string)body["password"] == password;
 				string sessionID = success ? Guid.NewGuid().ToString() : null;

@@ -1,6 +1,6 @@
 /*
  * Stands in for the control panel SDK's attributes that describe a plugin's web methods and
- * settings to the panel. They only carry what they are given; nothing here reads them.
+ * settings to the panel. They take what the plugin gives them; nothing here reads them.
  */
 using System;
 
@@ -8,11 +8,8 @@ namespace ModuleShared
 {
 	public class RequiresPermissionsAttribute : Attribute
 	{
-		public object Permission { get; }
-
 		public RequiresPermissionsAttribute(object permission)
 		{
-			Permission = permission;
 		}
 	}
 
@@ -22,29 +19,15 @@ namespace ModuleShared
 
 	public class EnumDisplayNameAttribute : Attribute
 	{
-		public string DisplayName { get; }
-		public string Description { get; }
-		public string Tag { get; }
-
 		public EnumDisplayNameAttribute(string displayName, string description, string tag)
 		{
-			DisplayName = displayName;
-			Description = description;
-			Tag = tag;
 		}
 	}
 
 	public class WebSettingAttribute : Attribute
 	{
-		public string Name { get; }
-		public string Description { get; }
-		public int Order { get; }
-
 		public WebSettingAttribute(string name, string description, bool hidden, string suffix, string inputType, string placeholder, bool readOnly, string category, string tag, string group, string[] options, int order)
 		{
-			Name = name;
-			Description = description;
-			Order = order;
 		}
 	}
 
@@ -54,27 +37,15 @@ namespace ModuleShared
 
 	public class StringSelectionSourceAttribute : Attribute
 	{
-		public Type SourceType { get; }
-		public string MemberName { get; }
-
 		public StringSelectionSourceAttribute(Type sourceType, string memberName, bool raw, bool unordered)
 		{
-			SourceType = sourceType;
-			MemberName = memberName;
 		}
 	}
 
 	public class ProvisionSettingAttribute : Attribute
 	{
-		public string Name { get; }
-		public string InputType { get; }
-		public string DefaultValue { get; }
-
 		public ProvisionSettingAttribute(string name, string inputType, string defaultValue)
 		{
-			Name = name;
-			InputType = inputType;
-			DefaultValue = defaultValue;
 		}
 	}
 
