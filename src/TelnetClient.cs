@@ -188,8 +188,8 @@ namespace RCONPlugin
 						try
 						{
 							// Each line, without its line ending, becomes one TelnetRconPacket for
-							// RConDataReceived.
-							text = await sr.ReadLineAsync();
+							// RConDataReceived; the end of the stream is a failed read.
+							text = await sr.ReadLineAsync() ?? throw new EndOfStreamException();
 							RConDataReceived.InvokeSafe(this, new TelnetRconPacket(text));
 						}
 						catch

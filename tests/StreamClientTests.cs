@@ -31,6 +31,25 @@ namespace Tests
 		}
 
 		[Fact]
+		public async Task TelnetClientRaisesNoEmptyLinesAfterTheServerCloses()
+		{
+			int port = Net.FreePort();
+			using var server = new TelnetServer(port, "secret");
+			var client = new TelnetClient();
+			var lines = new System.Collections.Concurrent.BlockingCollection<string>();
+			client.RConDataReceived += (s, packet) => lines.Add(packet.Body);
+
+			await client.Connect(IPAddress.Loopback, port, "wrong", CancellationToken.None);
+			Assert.True(lines.TryTake(out string prompt, 5000));
+			Assert.Equal("Please enter the password:", prompt);
+			Assert.True(lines.TryTake(out string refused, 5000));
+			Assert.Equal("Wrong password.", refused);
+			// The retry waits five seconds before it connects again, so nothing comes meanwhile.
+			Assert.False(lines.TryTake(out _, 3000));
+			client.Disconnect();
+		}
+
+		[Fact]
 		public async Task WebRconClientGetsTheAnswerWithTheSentIdentifier()
 		{
 			int port = Net.FreePort();
