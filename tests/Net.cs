@@ -1,12 +1,15 @@
 /*
- * Test helpers: a free loopback port, Source RCON frames written and read over a raw stream, and
- * waiting for an event with a time limit.
+ * Test helpers: a free loopback port, Source RCON frames written and read over a raw stream,
+ * connectionless datagrams, and waiting for an event with a time limit.
  */
 using RCONPlugin;
 using System;
+using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 
 namespace Tests
@@ -67,6 +70,14 @@ namespace Tests
 		}
 
 		/// <summary>
+		/// A connectionless datagram: four 0xFF bytes, then the text.
+		/// </summary>
+		public static byte[] Connectionless(string text)
+		{
+			return new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }.Concat(Encoding.ASCII.GetBytes(text)).ToArray();
+		}
+
+		/// <summary>
 		/// Reads packets until one has the body, and fails if none comes in time.
 		/// </summary>
 		public static void ReadUntil(Stream stream, string body)
@@ -88,6 +99,15 @@ namespace Tests
 		{
 			Assert.True(await Task.WhenAny(task, Task.Delay(seconds * 1000)) == task, "timed out");
 			return await task;
+		}
+
+		/// <summary>
+		/// The next item, or a failure if none comes in time.
+		/// </summary>
+		public static T Take<T>(BlockingCollection<T> items, int seconds = 5)
+		{
+			Assert.True(items.TryTake(out T item, seconds * 1000), "timed out");
+			return item;
 		}
 	}
 }

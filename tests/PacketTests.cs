@@ -6,11 +6,6 @@ namespace Tests
 {
 	public class PacketTests
 	{
-		private static byte[] Connectionless(string text)
-		{
-			return new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }.Concat(Encoding.ASCII.GetBytes(text)).ToArray();
-		}
-
 		[Fact]
 		public void SourcePacketBytesParseBackToTheSamePacket()
 		{
@@ -34,17 +29,17 @@ namespace Tests
 		[Fact]
 		public void GoldSrcMessagesAreConnectionlessAndParseWithoutTheirPrefix()
 		{
-			Assert.Equal(Connectionless("rcon 123 \"pw\" status\0"), GoldSrcRconPacket.GetMessage("status", "pw", GoldSrcRconPacket.PacketTypes.rcon, "123"));
-			Assert.Equal(Connectionless("challenge rcon\0"), GoldSrcRconPacket.GetMessageChallenge(GoldSrcRconPacket.PacketTypes.getchallenge, ""));
-			Assert.Equal("hostname: test", GoldSrcRconPacket.Parse(Connectionless("hostname: test\n")).Body);
+			Assert.Equal(Net.Connectionless("rcon 123 \"pw\" status\0"), GoldSrcRconPacket.GetMessage("status", "pw", GoldSrcRconPacket.PacketTypes.rcon, "123"));
+			Assert.Equal(Net.Connectionless("challenge rcon\0"), GoldSrcRconPacket.GetMessageChallenge(GoldSrcRconPacket.PacketTypes.getchallenge, ""));
+			Assert.Equal("hostname: test", GoldSrcRconPacket.Parse(Net.Connectionless("hostname: test\n")).Body);
 			Assert.Null(GoldSrcRconPacket.Parse(new byte[0]));
 		}
 
 		[Fact]
 		public void QuakeMessagesAreConnectionlessAndParseWithoutTheirPrefix()
 		{
-			Assert.Equal(Connectionless("rcon pw status\0"), QuakeRconPacket.GetMessage("status", "pw", QuakeRconPacket.PacketTypes.rcon));
-			Assert.Equal("print\nmap: q3dm17", QuakeRconPacket.Parse(Connectionless("print\nmap: q3dm17\n")).Body);
+			Assert.Equal(Net.Connectionless("rcon pw status\0"), QuakeRconPacket.GetMessage("status", "pw", QuakeRconPacket.PacketTypes.rcon));
+			Assert.Equal("print\nmap: q3dm17", QuakeRconPacket.Parse(Net.Connectionless("print\nmap: q3dm17\n")).Body);
 			Assert.Null(QuakeRconPacket.Parse(null));
 		}
 	}

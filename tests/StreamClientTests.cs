@@ -20,13 +20,10 @@ namespace Tests
 			client.RConDataReceived += (s, packet) => lines.Add(packet.Body);
 
 			await client.Connect(IPAddress.Loopback, port, "secret", CancellationToken.None);
-			Assert.True(lines.TryTake(out string prompt, 5000));
-			Assert.Equal("Please enter the password:", prompt);
-			Assert.True(lines.TryTake(out string loggedIn, 5000));
-			Assert.Equal("Logged in.", loggedIn);
+			Assert.Equal("Please enter the password:", Net.Take(lines));
+			Assert.Equal("Logged in.", Net.Take(lines));
 			await client.SendMessage("status");
-			Assert.True(lines.TryTake(out string output, 5000));
-			Assert.Equal("status", output);
+			Assert.Equal("status", Net.Take(lines));
 			client.Disconnect();
 		}
 
@@ -40,10 +37,8 @@ namespace Tests
 			client.RConDataReceived += (s, packet) => lines.Add(packet.Body);
 
 			await client.Connect(IPAddress.Loopback, port, "wrong", CancellationToken.None);
-			Assert.True(lines.TryTake(out string prompt, 5000));
-			Assert.Equal("Please enter the password:", prompt);
-			Assert.True(lines.TryTake(out string refused, 5000));
-			Assert.Equal("Wrong password.", refused);
+			Assert.Equal("Please enter the password:", Net.Take(lines));
+			Assert.Equal("Wrong password.", Net.Take(lines));
 			// The retry waits five seconds before it connects again, so nothing comes meanwhile.
 			Assert.False(lines.TryTake(out _, 3000));
 			client.Disconnect();

@@ -1,10 +1,8 @@
 using GameServers;
 using RCONPlugin;
 using System;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -57,12 +55,10 @@ namespace Tests
 			using var sender = new UdpClient();
 			var to = new IPEndPoint(IPAddress.Loopback, logger.ListeningPort);
 
-			await sender.SendAsync(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }.Concat(Encoding.ASCII.GetBytes("RL hello\n\0")).ToArray(), to);
-			Assert.True(messages.TryTake(out string first, 5000));
-			Assert.Equal("hello", first);
-			await sender.SendAsync(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0x52, 0x4C, 0x20, 0x0A }, to);
-			Assert.True(messages.TryTake(out string second, 5000));
-			Assert.Equal("", second);
+			await sender.SendAsync(Net.Connectionless("RL hello\n\0"), to);
+			Assert.Equal("hello", Net.Take(messages));
+			await sender.SendAsync(Net.Connectionless("RL \n"), to);
+			Assert.Equal("", Net.Take(messages));
 		}
 
 		[Fact]
