@@ -35,6 +35,7 @@ public class SourceRconClient : IRconClient
     private bool Disconnecting = false;
     private IPAddress Host = IPAddress.Loopback;
     private int Port = 7777;
+    private CancellationToken StartupCancelToken;
 
     private Stream stream;
 
@@ -65,6 +66,7 @@ public class SourceRconClient : IRconClient
     public async Task Connect(IPAddress remoteAddress, int port, string password, CancellationToken startupCancelToken,
         string username = "")
     {
+        var semaphoreTaken = false;
         try
         {
             if (Disconnecting)
@@ -81,6 +83,7 @@ public class SourceRconClient : IRconClient
             Host = remoteAddress ?? throw new ArgumentNullException(nameof(remoteAddress));
             Port = port;
             Password = password;
+            StartupCancelToken = startupCancelToken;
 
             startupTokenSource = CancellationTokenSource.CreateLinkedTokenSource(startupCancelToken);
             startupToken = startupTokenSource.Token;
@@ -89,6 +92,7 @@ public class SourceRconClient : IRconClient
             internalToken = internalTokenSource.Token;
 
             await ConnectSemaphore.WaitAsync(startupToken);
+            semaphoreTaken = true;
 
             PacketQueue = new ConcurrentDictionary<int, EventHandler<SourceRconPacket>>();
 
@@ -153,7 +157,7 @@ public class SourceRconClient : IRconClient
         }
         finally
         {
-            if (ConnectSemaphore.CurrentCount == 0) ConnectSemaphore.Release();
+            if (semaphoreTaken) ConnectSemaphore.Release();
         }
     }
 
@@ -163,7 +167,7 @@ public class SourceRconClient : IRconClient
         {
             log.Info($"Source RCON disconnecting...");
             Disconnecting = true;
-            internalTokenSource.Cancel();
+            internalTokenSource?.Cancel();
             Thread.Sleep(1000);
 
             if (Connected)
@@ -209,7 +213,7 @@ public class SourceRconClient : IRconClient
             {
                 Disconnect();
 
-                await Connect(Host, Port, Password, CancellationToken.None);
+                await Connect(Host, Port, Password, StartupCancelToken);
             }
         }
         catch (OperationCanceledException)
@@ -245,7 +249,7 @@ public class SourceRconClient : IRconClient
                 try
                 {
                     log.Developer($"Source RCON ReadSocket waiting for packet...");
-                    await stream.ReadAsync(packetLen, 0, 4, startupToken);
+                    await stream.ReadExactlyAsync(packetLen, 0, 4, startupToken);
                 }
                 catch (ObjectDisposedException)
                 {
@@ -280,7 +284,7 @@ public class SourceRconClient : IRconClient
                     try
                     {
                         log.Developer($"Source RCON reading data from packet...");
-                        await stream.ReadAsync(data, 0, packetLength, startupToken);
+                        await stream.ReadExactlyAsync(data, 0, packetLength, startupToken);
                     }
                     catch
                     {
@@ -512,7 +516,8 @@ public class SourceRconClient : IRconClient
             await SendPacket(data);
 
             if (ignoreResponse) return null;
-            return await tcs.Task;
+            // gives up when no reply comes within the stream's 10 second timeout
+            return await tcs.Task.WaitAsync(TimeSpan.FromSeconds(10), startupToken);
         }
         catch (OperationCanceledException)
         {
@@ -524,6 +529,10 @@ public class SourceRconClient : IRconClient
             log.Error($"Source RCON failed to SendMessage:\n{ex.Message}");
             log.WriteException(ex);
             return null;
+        }
+        finally
+        {
+            if (PacketQueue?.TryRemove(data.ID, out var handler) == true) DataReceived -= handler;
         }
     }
 
@@ -563,7 +572,8 @@ public class SourceRconClient : IRconClient
 
             void HandlePacket(object s, SourceRconPacket e)
             {
-                if (e.ID == data.ID || e.ID == AlternateID)
+                // the empty response value that some servers send first is not the auth response
+                if ((e.ID == data.ID && e.Type == SourceRconPacket.PacketType.ExecCommandOrAuthResponse) || e.ID == AlternateID)
                 {
                     PacketQueue.TryRemove(data.ID, out var handler);
                     DataReceived -= handler;
@@ -573,7 +583,7 @@ public class SourceRconClient : IRconClient
 
             await SendPacket(data);
 
-            return await tcs.Task;
+            return await tcs.Task.WaitAsync(TimeSpan.FromSeconds(10), startupToken);
         }
         catch (OperationCanceledException)
         {
@@ -585,6 +595,10 @@ public class SourceRconClient : IRconClient
             log.Error($"Source RCON failed to SendMismatchedMessage:\n{ex.Message}");
             log.WriteException(ex);
             return null;
+        }
+        finally
+        {
+            if (PacketQueue?.TryRemove(data.ID, out var handler) == true) DataReceived -= handler;
         }
     }
 
@@ -624,7 +638,7 @@ public class SourceRconClient : IRconClient
 
             try
             {
-                return (await SendMismatchedMessage(loginPacket, -1)).ID == loginPacket.ID;
+                return (await SendMismatchedMessage(loginPacket, -1))?.ID == loginPacket.ID;
             }
             catch (InvalidOperationException)
             {

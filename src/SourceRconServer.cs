@@ -136,7 +136,7 @@ namespace RCONPlugin
 					var lenBuf = new byte[4];
 					try
 					{
-						ReadStream.Read(lenBuf, 0, 4);
+						ReadStream.ReadExactly(lenBuf, 0, 4);
 					}
 					catch
 					{
@@ -153,10 +153,10 @@ namespace RCONPlugin
 						return;
 					}
 					byte[] buffer = new byte[len];
-					ReadStream.Read(buffer, 0, len);
+					ReadStream.ReadExactly(buffer, 0, len);
 					if (buffer.Length == 0)
 					{
-						// Lost connection to client
+						// An empty packet ends the session
 						return;
 					}
 
@@ -275,7 +275,7 @@ namespace RCONPlugin
 				session.AuthAttempts += 1;
 				// A failed login is answered with ID -1, which a client can tell apart from the ID
 				// it sent.
-				session.SendPacket(new SourceRconPacket() { Type = SourceRconPacket.PacketType.Response_Value, ID = -1, Body = "" });
+				session.SendPacket(new SourceRconPacket() { Type = SourceRconPacket.PacketType.ExecCommandOrAuthResponse, ID = -1, Body = "" });
 				AuthenticationFailure.InvokeSafe(this, new SessionEventArgs(session));
 				// Because the test is greater-than, the sixth failure closes the connection and
 				// the first five leave it open.
@@ -356,7 +356,7 @@ namespace RCONPlugin
 				Client = client;
 				RemoteEndpoint = endpoint;
 				WriteStream = OriginalStream;
-				ClientID = LastClientID++;
+				ClientID = Interlocked.Increment(ref LastClientID) - 1;
 				ConnectTime = DateTime.UtcNow;
 				// A dedicated thread per session sleeps for the login window and closes the client
 				// if login has not succeeded by then.
@@ -375,7 +375,11 @@ namespace RCONPlugin
 				byte[] BytesToWrite = Packet.GetBytes();
 				try
 				{
-					WriteStream.Write(BytesToWrite, 0, BytesToWrite.Length);
+					// Broadcast and the client's own thread write to the same stream.
+					lock (this)
+					{
+						WriteStream.Write(BytesToWrite, 0, BytesToWrite.Length);
+					}
 				}
 				catch (Exception ex)
 				{

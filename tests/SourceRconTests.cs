@@ -119,7 +119,11 @@ namespace Tests
 			server.AuthenticationSuccess += (s, e) => Interlocked.Increment(ref logins);
 			using NetworkStream member = Net.Connect(port);
 			using NetworkStream stranger = Net.Connect(port);
-			Net.Write(member, PacketType.Auth, "pw", 4);
+			// A packet that arrives in two parts is read whole.
+			byte[] auth = new SourceRconPacket(PacketType.Auth, "pw") { ID = 4 }.GetBytes();
+			member.Write(auth, 0, 6);
+			Thread.Sleep(200);
+			member.Write(auth, 6, auth.Length - 6);
 			Assert.Equal(4, Net.Read(member).ID);
 			Assert.Equal("Welcome User 4", Net.Read(member).Body);
 
@@ -175,6 +179,8 @@ namespace Tests
 			SourceRconServer server = StartServer(out int port);
 			var client = new SourceRconClient { ConnectWaitDelayMs = 0, LoginWaitDelayMs = 100 };
 			var wrong = new SourceRconClient { ConnectWaitDelayMs = 0, LoginWaitDelayMs = 100 };
+			// A Disconnect before any Connect leaves the client able to connect.
+			client.Disconnect();
 			var authResponse = new TaskCompletionSource<SourceRconPacket>();
 			var response = new TaskCompletionSource<SourceRconPacket>();
 			client.ExecCommand += (s, packet) => authResponse.TrySetResult(packet);
@@ -195,6 +201,68 @@ namespace Tests
 			Assert.Equal(posted.ID, (await Net.Within(response.Task)).ID);
 			client.Disconnect();
 			server.Stop();
+		}
+
+		[Fact]
+		public async Task ClientWaitsForTheAuthResponseAndWholeRepliesFromAServer()
+		{
+			static TcpListener Listen(int port)
+			{
+				var listener = new TcpListener(IPAddress.Loopback, port);
+				listener.Start();
+				return listener;
+			}
+			// As some servers do, an empty response value with the request's ID comes first.
+			TcpListener refusing = Listen(0);
+			using var stop = new CancellationTokenSource();
+			var wrong = new SourceRconClient { ConnectWaitDelayMs = 0, LoginWaitDelayMs = 0 };
+			Task connecting = wrong.Connect(IPAddress.Loopback, ((IPEndPoint)refusing.LocalEndpoint).Port, "guess", stop.Token);
+			using (NetworkStream server = (await refusing.AcceptTcpClientAsync()).GetStream())
+			{
+				SourceRconPacket auth = Net.Read(server);
+				Net.Write(server, PacketType.Response_Value, "", auth.ID);
+				Net.Write(server, PacketType.ExecCommandOrAuthResponse, "", -1);
+				await connecting;
+				Assert.False(wrong.StartupCheck);
+			}
+			stop.Cancel();
+			refusing.Stop();
+
+			// A refused connection is retried with the caller's token, so cancelling it stops the retries.
+			int port = Net.FreePort();
+			using var cancel = new CancellationTokenSource();
+			await new SourceRconClient { ConnectWaitDelayMs = 0 }.Connect(IPAddress.Loopback, port, "pw", cancel.Token);
+			cancel.Cancel();
+			TcpListener late = Listen(port);
+			Task<TcpClient> retry = late.AcceptTcpClientAsync();
+			Assert.NotSame(retry, await Task.WhenAny(retry, Task.Delay(3000)));
+			late.Stop();
+
+			TcpListener listener = Listen(0);
+			var client = new SourceRconClient { ConnectWaitDelayMs = 0, LoginWaitDelayMs = 0 };
+			connecting = client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port, "pw", CancellationToken.None);
+			using NetworkStream stream = (await listener.AcceptTcpClientAsync()).GetStream();
+			SourceRconPacket login = Net.Read(stream);
+			Net.Write(stream, PacketType.Response_Value, "", login.ID);
+			Net.Write(stream, PacketType.ExecCommandOrAuthResponse, "", login.ID);
+			await connecting;
+			Assert.True(client.StartupCheck);
+
+			// A reply that arrives in two parts is read whole.
+			var request = new SourceRconPacket(PacketType.ExecCommandOrAuthResponse, "status");
+			Task<SourceRconPacket> replying = client.SendMessage(request);
+			Assert.Equal("status", Net.Read(stream).Body);
+			byte[] reply = new SourceRconPacket(PacketType.Response_Value, "hostname: test") { ID = request.ID }.GetBytes();
+			stream.Write(reply, 0, 10);
+			// Frees the test's thread, on which the client's reads go on.
+			await Task.Delay(500);
+			stream.Write(reply, 10, reply.Length - 10);
+			Assert.Equal("hostname: test", (await Net.Within(replying)).Body);
+
+			// A request that no reply answers gives up.
+			Assert.Null(await Net.Within(client.SendMessage(new SourceRconPacket(PacketType.ExecCommandOrAuthResponse, "quiet")), 15));
+			client.Disconnect();
+			listener.Stop();
 		}
 	}
 }
