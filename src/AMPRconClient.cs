@@ -62,8 +62,7 @@ namespace RCONPlugin
 
             API = new AMPAPI(new UriBuilder(SecureMode ? "https" : "http", hostname.ToString(), port).Uri);
 
-            await Login();
-            StartupCheck = true;
+            StartupCheck = await Login();
         }
 
         public void Disconnect()
@@ -116,8 +115,9 @@ namespace RCONPlugin
                     ReceiveFromSocket();
                     return true;
                 }
-                catch
+                catch (Exception e)
                 {
+                    Utilities.DefaultLogger?.Error($"Error connecting to AMP RCON stream: {e.Message}");
                     return false;
                 }
             }
@@ -126,20 +126,26 @@ namespace RCONPlugin
 
         private async void ReceiveFromSocket()
         {
+            var message = new System.IO.MemoryStream(); // the fragments of a message until its last one
             while (WebSocketClient!.State == WebSocketState.Open)
             {
                 var buffer = WebSocket.CreateClientBuffer(65535, 65535);
                 try
                 {
                     var response = await WebSocketClient.ReceiveAsync(buffer, CancellationToken.None);
+                    message.Write(buffer.Array!, buffer.Offset, response.Count);
                     if (response.EndOfMessage)
                     {
-                        var p = Encoding.UTF8.GetString(buffer.Array!, 0, response.Count);
+                        var p = Encoding.UTF8.GetString(message.ToArray());
+                        message.SetLength(0);
                         if (!string.IsNullOrWhiteSpace(p))
                             ProcessMessage(p);
                     }
                 }
-                catch { }
+                catch (Exception e)
+                {
+                    Utilities.DefaultLogger?.Error($"Error receiving from AMP RCON: {e.Message}");
+                }
             }
             RConDisconnected?.InvokeSafe(this, EventArgs.Empty);
         }

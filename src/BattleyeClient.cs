@@ -32,6 +32,7 @@ namespace RCONPlugin
         private string Password = "";
         private IPAddress Host = IPAddress.Loopback;
         private int Port = 7777;
+        private CancellationToken StartupCancelToken;
 
         private readonly SemaphoreSlim ConnectSemaphore = new SemaphoreSlim(1, 1);
 
@@ -44,6 +45,7 @@ namespace RCONPlugin
 
         public async Task Connect(IPAddress remoteAddress, int port, string password, CancellationToken startupCancelToken, string username = "")
         {
+            var semaphoreTaken = false;
             try
             {
                 if (string.IsNullOrWhiteSpace(password))
@@ -55,6 +57,7 @@ namespace RCONPlugin
                 Host = remoteAddress ?? throw new ArgumentNullException(nameof(remoteAddress));
                 Port = port;
                 Password = password;
+                StartupCancelToken = startupCancelToken;
 
                 startupTokenSource = CancellationTokenSource.CreateLinkedTokenSource(startupCancelToken);
                 startupToken = startupTokenSource.Token;
@@ -63,6 +66,7 @@ namespace RCONPlugin
                 internalToken = internalTokenSource.Token;
 
                 await ConnectSemaphore.WaitAsync(startupToken); // thread safety
+                semaphoreTaken = true;
 
                 BattlEyePacket.ResetID();
 
@@ -106,7 +110,7 @@ namespace RCONPlugin
             }
             finally
             {
-                if (ConnectSemaphore.CurrentCount == 0)
+                if (semaphoreTaken)
                     ConnectSemaphore.Release();
             }
         }
@@ -120,7 +124,7 @@ namespace RCONPlugin
                 log.Info($"BattlEye RCON disconnecting...");
                 Disconnecting = true;
 
-                internalTokenSource!.Cancel();
+                internalTokenSource?.Cancel();
 
                 Thread.Sleep(1000);
 
@@ -163,7 +167,7 @@ namespace RCONPlugin
                 if (!Disconnecting && !startupToken.IsCancellationRequested && !internalToken.IsCancellationRequested)
                 {
                     Disconnect();
-                    await Connect(Host, Port, Password, CancellationToken.None);
+                    await Connect(Host, Port, Password, StartupCancelToken);
                 }
             }
             catch (OperationCanceledException)
@@ -267,8 +271,10 @@ namespace RCONPlugin
                     return false;
                 }
 
-                if (LoginTcs.Task.Wait(500, startupToken))
+                if (await Task.WhenAny(LoginTcs.Task, Task.Delay(500, startupToken)) == LoginTcs.Task)
                     result = await LoginTcs.Task;
+                else
+                    DataReceived -= BattlEyeClient_AwaitingLogin;
 
                 return result;
             }

@@ -30,6 +30,7 @@ namespace RCONPlugin {
         string Challenge = "";
         IPAddress Host = IPAddress.Loopback;
         int Port = 7777;
+        CancellationToken StartupCancelToken;
 
         public GoldSrcRconClient(ILogger log = null) {
             this.log = log;
@@ -56,6 +57,7 @@ namespace RCONPlugin {
                 Host = remoteAddress ?? throw new ArgumentNullException(nameof(remoteAddress));
                 Port = port;
                 Password = password;
+                StartupCancelToken = startupCancelToken;
                 startupTokenSource = CancellationTokenSource.CreateLinkedTokenSource(startupCancelToken);
                 startupToken = startupTokenSource.Token;
                 internalTokenSource = new CancellationTokenSource();
@@ -84,7 +86,7 @@ namespace RCONPlugin {
         private async void ReceivePackets() {
             try {
                 while (Connected && !Disconnecting && !startupToken.IsCancellationRequested && !internalToken.IsCancellationRequested) {
-                    UdpReceiveResult receivedData = await client.ReceiveAsync();
+                    UdpReceiveResult receivedData = await client.ReceiveAsync(internalToken);
                     GoldSrcRconPacket packet = GoldSrcRconPacket.Parse(receivedData.Buffer);
                     log.Debug($"GoldSrc RCON received data: {packet}");
 
@@ -105,8 +107,9 @@ namespace RCONPlugin {
             try {
                 log.Info($"GoldSrc RCON disconnecting...");
                 Disconnecting = true;
-                internalTokenSource.Cancel();
+                internalTokenSource?.Cancel();
                 Connected = false;
+                client?.Close();
                 client = null;
                 RConDisconnected.InvokeSafe(this, EventArgs.Empty);
                 Disconnecting = false;
@@ -125,7 +128,9 @@ namespace RCONPlugin {
             try {
                 if (!Disconnecting && !startupToken.IsCancellationRequested && !internalToken.IsCancellationRequested) {
                     Disconnect();
-                    await Connect(Host, Port, Password, CancellationToken.None);
+                    // Waits after Disconnect, whose cancelled token keeps a second Reconnect from starting meanwhile
+                    await Task.Delay(5000, StartupCancelToken);
+                    await Connect(Host, Port, Password, StartupCancelToken);
                 }
             } catch (OperationCanceledException) {
                 log.Debug($"GoldSrc RCON reconnect cancelled");
@@ -167,8 +172,10 @@ namespace RCONPlugin {
                     return false;
                 }
 
-                // Step 2: Process Response
-                UdpReceiveResult receivedData = await client.ReceiveAsync();
+                // Step 2: Process Response, cancelled when no challenge comes back within 10 seconds
+                using var challengeTimeout = CancellationTokenSource.CreateLinkedTokenSource(startupToken, internalToken);
+                challengeTimeout.CancelAfter(10000);
+                UdpReceiveResult receivedData = await client.ReceiveAsync(challengeTimeout.Token);
                 GoldSrcRconPacket packet = GoldSrcRconPacket.Parse(receivedData.Buffer);
                 log.Debug($"GoldSrc RCON received login data: {packet}");
 
@@ -188,7 +195,7 @@ namespace RCONPlugin {
                 return false;
             }
 
-            return true;
+            return false;
         }
 
         public async Task SendMessage(string Message) {

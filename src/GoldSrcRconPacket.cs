@@ -73,7 +73,7 @@ namespace RCONPlugin {
         }
 
         public static GoldSrcRconPacket Parse(byte[] buffer) {
-            if (buffer == null || buffer.Length == 0) {
+            if (buffer == null || buffer.Length < 4) {
                 return null;
             }
 

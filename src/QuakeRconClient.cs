@@ -29,6 +29,7 @@ namespace RCONPlugin {
         string Password = "";
         IPAddress Host = IPAddress.Loopback;
         int Port = 7777;
+        CancellationToken StartupCancelToken;
 
         public QuakeRconClient(ILogger log = null) {
             this.log = log;
@@ -55,6 +56,7 @@ namespace RCONPlugin {
                 Host = remoteAddress ?? throw new ArgumentNullException(nameof(remoteAddress));
                 Port = port;
                 Password = password;
+                StartupCancelToken = startupCancelToken;
                 startupTokenSource = CancellationTokenSource.CreateLinkedTokenSource(startupCancelToken);
                 startupToken = startupTokenSource.Token;
                 internalTokenSource = new CancellationTokenSource();
@@ -75,7 +77,7 @@ namespace RCONPlugin {
         private async void ReceivePackets() {
             try {
                 while (Connected && !Disconnecting && !startupToken.IsCancellationRequested && !internalToken.IsCancellationRequested) {
-                    UdpReceiveResult receivedData = await client.ReceiveAsync();
+                    UdpReceiveResult receivedData = await client.ReceiveAsync(internalToken);
                     QuakeRconPacket packet = QuakeRconPacket.Parse(receivedData.Buffer);
 
                     // Sometimes a null packet is received, and I don't know why. Still listening for packets seems to work though.
@@ -96,8 +98,9 @@ namespace RCONPlugin {
             try {
                 log.Info($"Quake RCON disconnecting...");
                 Disconnecting = true;
-                internalTokenSource.Cancel();
+                internalTokenSource?.Cancel();
                 Connected = false;
+                client?.Close();
                 client = null;
                 RConDisconnected.InvokeSafe(this, EventArgs.Empty);
                 Disconnecting = false;
@@ -116,7 +119,7 @@ namespace RCONPlugin {
             try {
                 if (!Disconnecting && !startupToken.IsCancellationRequested && !internalToken.IsCancellationRequested) {
                     Disconnect();
-                    await Connect(Host, Port, Password, CancellationToken.None);
+                    await Connect(Host, Port, Password, StartupCancelToken);
                 }
             } catch (OperationCanceledException) {
                 log.Debug($"Quake RCON reconnect cancelled");

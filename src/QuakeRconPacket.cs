@@ -41,7 +41,7 @@ namespace RCONPlugin {
         }
 
         public static QuakeRconPacket Parse(byte[] buffer) {
-            if (buffer == null || buffer.Length == 0) {
+            if (buffer == null || buffer.Length < 4) {
                 return null;
             }
 

@@ -43,6 +43,7 @@ namespace RCONPlugin
 		private string Password = "";
 		private IPAddress Host = IPAddress.Loopback;
 		private int Port = 7777;
+		private CancellationToken StartupCancelToken;
 		private readonly SemaphoreSlim ConnectSemaphore = new SemaphoreSlim(1, 1);
 		#endregion
 
@@ -65,6 +66,7 @@ namespace RCONPlugin
 
 		public async Task Connect(IPAddress remoteAddress, int port, string password, CancellationToken startupCancelToken, string username = "")
 		{
+			var semaphoreTaken = false;
 			try
 			{
 				if (Disconnecting)
@@ -80,6 +82,7 @@ namespace RCONPlugin
 				Host = remoteAddress ?? throw new ArgumentNullException(nameof(remoteAddress));
 				Port = port;
 				Password = password;
+				StartupCancelToken = startupCancelToken;
 
 				// Linking lets the caller's token cancel startup while this instance keeps a
 				// source of its own.
@@ -91,6 +94,7 @@ namespace RCONPlugin
 				// Only one Connect runs the sequence at a time; others wait here and can be
 				// cancelled through their own startup token.
 				await ConnectSemaphore.WaitAsync(startupToken);
+				semaphoreTaken = true;
 
 				client = new TcpClient();
 				// Cancelling the token ends the delay with OperationCanceledException, which is
@@ -159,7 +163,7 @@ namespace RCONPlugin
 			}
 			finally
 			{
-				if (ConnectSemaphore.CurrentCount == 0)
+				if (semaphoreTaken)
 				{
 					ConnectSemaphore.Release();
 				}
@@ -228,7 +232,7 @@ namespace RCONPlugin
 				// Cancelling stops the read loop and makes later Login and SendMessage calls
 				// return early; the one-second sleep gives waiting code time to see it before the
 				// socket closes.
-				internalTokenSource.Cancel();
+				internalTokenSource?.Cancel();
 				Thread.Sleep(1000);
 
 				if (Connected)
@@ -267,10 +271,8 @@ namespace RCONPlugin
 				if (!Disconnecting && !startupToken.IsCancellationRequested && !internalToken.IsCancellationRequested)
 				{
 					Disconnect();
-					// With CancellationToken.None, retries can no longer be cancelled through the
-					// caller's original token; only Disconnect's flag and internal token stop
-					// them.
-					await Connect(Host, Port, Password, CancellationToken.None);
+					// Retries keep the caller's original token, so cancelling it stops them too.
+					await Connect(Host, Port, Password, StartupCancelToken);
 				}
 			}
 			catch (OperationCanceledException)
@@ -309,8 +311,9 @@ namespace RCONPlugin
 				var password = string.Format(LoginFormat, Password);
 				await SendMessage(password);
 
-				// True means only that SendMessage returned; the server's reply is not checked.
-				return true;
+				// True means only that the password line was written; the server's reply is not
+				// checked.
+				return Connected;
 			}
 			catch (OperationCanceledException)
 			{

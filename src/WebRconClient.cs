@@ -38,6 +38,7 @@ namespace RCONPlugin {
 		private IPAddress Host = IPAddress.Loopback; // The remote host to connect to
 		private int Port = 7777; // The remote port to connect to
 		private string Password = ""; // The password to use when connecting to the remote host
+		private CancellationToken StartupCancelToken; // The caller's token, kept for reconnects
 		// A semaphore to ensure only one connection attempt is made at a time
 		private readonly SemaphoreSlim ConnectSemaphore = new SemaphoreSlim(1, 1);
 
@@ -70,6 +71,7 @@ namespace RCONPlugin {
 				Host = remoteAddress;
 				Port = port;
 				Password = password;
+				StartupCancelToken = startupCancelToken;
 
 				// Create a linked token source that combines the provided token with a new internal token
 				startupTokenSource = CancellationTokenSource.CreateLinkedTokenSource(startupCancelToken);
@@ -116,15 +118,21 @@ namespace RCONPlugin {
 		/// <summary> Asynchronously receives data from the WebSocket client and processes it </summary>
 		private async void ReceiveFromSocket() {
 			try {
+				// Collects the fragments of a message until its last one
+				var message = new System.IO.MemoryStream();
 				while (Connected && !Disconnecting && !startupToken.IsCancellationRequested && !internalToken.IsCancellationRequested) {
 					// Clients buffer is 65K bytes in total
 					ArraySegment<byte> buffer = WebSocket.CreateClientBuffer(65535, 65535);
 
 					try {
 						WebSocketReceiveResult result = await WebSocketClient.ReceiveAsync(buffer, CancellationToken.None);
+						// the server closing the connection is handled like a broken connection
+						if (result.MessageType == WebSocketMessageType.Close) throw new WebSocketException("The server closed the connection");
+						message.Write(buffer.Array, buffer.Offset, result.Count);
 
 						if (result.EndOfMessage) {
-							string resultContent = Encoding.UTF8.GetString(buffer.Array, 0, result.Count);
+							string resultContent = Encoding.UTF8.GetString(message.ToArray());
+							message.SetLength(0);
 							if (!string.IsNullOrWhiteSpace(resultContent)) {
 								try {
 									WebRconPacket responsePacket = JsonConvert.DeserializeObject<WebRconPacket>(resultContent);
@@ -164,7 +172,7 @@ namespace RCONPlugin {
 				log.Info("Web RCON disconnecting...");
 				Disconnecting = true;
 
-				internalTokenSource.Cancel();
+				internalTokenSource?.Cancel();
 				Thread.Sleep(1000);
 
 				try {
@@ -173,8 +181,8 @@ namespace RCONPlugin {
 				}
 				catch { }
 
-				if (WebSocketClient.State != WebSocketState.Closed) {
-					WebSocketClient.Abort();
+				if (WebSocketClient?.State != WebSocketState.Closed) {
+					WebSocketClient?.Abort();
 				}
 
 				Disconnecting = false;
@@ -199,7 +207,7 @@ namespace RCONPlugin {
 			try {
 				if (!Disconnecting && !startupToken.IsCancellationRequested && !internalToken.IsCancellationRequested) {
 					Disconnect();
-					await Connect(Host, Port, Password, CancellationToken.None);
+					await Connect(Host, Port, Password, StartupCancelToken);
 				}
 			}
 			catch (OperationCanceledException) {

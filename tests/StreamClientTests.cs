@@ -3,6 +3,7 @@ using Newtonsoft.Json.Linq;
 using RCONPlugin;
 using System;
 using System.Net;
+using System.Net.WebSockets;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -18,6 +19,8 @@ namespace Tests
 			var client = new TelnetClient();
 			var lines = new System.Collections.Concurrent.BlockingCollection<string>();
 			client.RConDataReceived += (s, packet) => lines.Add(packet.Body);
+			// A Disconnect before any Connect leaves the client able to connect.
+			client.Disconnect();
 
 			await client.Connect(IPAddress.Loopback, port, "secret", CancellationToken.None);
 			Assert.Equal("Please enter the password:", Net.Take(lines));
@@ -76,11 +79,34 @@ namespace Tests
 		}
 
 		[Fact]
+		public async Task WebRconClientReconnectsWhenTheServerClosesTheSocket()
+		{
+			int port = Net.FreePort();
+			using var listener = new HttpListener();
+			listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+			listener.Start();
+			var client = new WebRconClient();
+			var disconnected = new TaskCompletionSource<bool>();
+			client.RConDisconnected += (s, e) => disconnected.TrySetResult(true);
+
+			Task connecting = client.Connect(IPAddress.Loopback, port, "secret", CancellationToken.None);
+			WebSocket socket = (await (await listener.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+			await connecting;
+			Assert.True(client.StartupCheck);
+			await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+			Assert.True(await Net.Within(disconnected.Task));
+			client.Disconnect();
+		}
+
+		[Fact]
 		public async Task PanelClientLogsInAndGetsConsoleEntries()
 		{
 			int port = Net.FreePort();
 			using var server = new PanelServer(port, "admin", "secret");
 			var client = new AMPRconClient { SecureMode = false };
+			var wrong = new AMPRconClient { SecureMode = false };
+			await wrong.Connect(IPAddress.Loopback, port, "wrong", CancellationToken.None, "admin");
+			Assert.False(wrong.StartupCheck);
 			var entry = new TaskCompletionSource<string>();
 			client.RConDataReceived += (s, packet) => entry.TrySetResult(packet.Body);
 

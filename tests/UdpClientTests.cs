@@ -25,6 +25,26 @@ namespace Tests
 			return body;
 		}
 
+		/// <summary>
+		/// Connects the client to a bare socket that answers its first datagram with the text, runs a
+		/// command, and after Disconnect binds the client's address, which only a closed socket frees.
+		/// </summary>
+		private static async Task ClosesItsSocketOnDisconnect(IRconClient client, string answer)
+		{
+			using var server = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+			int port = ((IPEndPoint)server.Client.LocalEndPoint).Port;
+			Task running = Task.Run(async () =>
+			{
+				await client.Connect(IPAddress.Loopback, port, "secret", CancellationToken.None);
+				await client.SendMessage("status");
+			});
+			UdpReceiveResult first = await server.ReceiveAsync();
+			await server.SendAsync(Net.Connectionless(answer), first.RemoteEndPoint);
+			await running.WaitAsync(TimeSpan.FromSeconds(10));
+			client.Disconnect();
+			new UdpClient(first.RemoteEndPoint).Dispose();
+		}
+
 		[Fact]
 		public async Task GoldSrcClientGetsAChallengeThenRunsCommands()
 		{
@@ -33,6 +53,32 @@ namespace Tests
 			var client = new GoldSrcRconClient();
 
 			Assert.Equal("status", await Run(client, port, "secret", "status"));
+			await ClosesItsSocketOnDisconnect(new GoldSrcRconClient(), "challenge rcon 123\n");
+		}
+
+		[Fact]
+		public async Task GoldSrcClientRetriesOneAtATimeUntilCancelled()
+		{
+			// On a closed port, the failed login disconnects once and waits before it tries again.
+			var client = new GoldSrcRconClient();
+			int disconnects = 0;
+			client.RConDisconnected += (s, e) => Interlocked.Increment(ref disconnects);
+			using var stop = new CancellationTokenSource();
+			await client.Connect(IPAddress.Loopback, Net.FreePort(), "secret", stop.Token);
+			await Task.Delay(3000);
+			Assert.Equal(1, disconnects);
+			// The retry keeps the caller's token, so cancelling it stops the retries.
+			stop.Cancel();
+			await Task.Delay(4000);
+			Assert.Equal(1, disconnects);
+
+			// A challenge that never comes back ends the login.
+			using var silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+			var waiting = new GoldSrcRconClient();
+			using var stopWaiting = new CancellationTokenSource();
+			await waiting.Connect(IPAddress.Loopback, ((IPEndPoint)silent.Client.LocalEndPoint).Port, "secret", stopWaiting.Token).WaitAsync(TimeSpan.FromSeconds(15));
+			Assert.False(waiting.StartupCheck);
+			stopWaiting.Cancel();
 		}
 
 		[Fact]
@@ -43,6 +89,24 @@ namespace Tests
 
 			Assert.Equal("print\nstatus", await Run(new QuakeRconClient(), port, "secret", "status"));
 			Assert.Equal("print\nBad rcon_password.", await Run(new QuakeRconClient(), port, "wrong", "status"));
+			await ClosesItsSocketOnDisconnect(new QuakeRconClient(), "print\nstatus");
+
+			// After an error the client connects again with the caller's token, so cancelling it
+			// stops its sends.
+			int closed = Net.FreePort();
+			var client = new QuakeRconClient();
+			var reconnected = new TaskCompletionSource<bool>();
+			client.RConDisconnected += (s, e) => reconnected.TrySetResult(true);
+			using var stop = new CancellationTokenSource();
+			await client.Connect(IPAddress.Loopback, closed, "secret", stop.Token);
+			await client.SendMessage("status");
+			Assert.True(await Net.Within(reconnected.Task));
+			await Task.Delay(200);
+			stop.Cancel();
+			using var late = new UdpClient(new IPEndPoint(IPAddress.Loopback, closed));
+			await client.SendMessage("status");
+			Task<UdpReceiveResult> receiving = late.ReceiveAsync();
+			Assert.NotSame(receiving, await Task.WhenAny(receiving, Task.Delay(1000)));
 		}
 
 		[Fact]
