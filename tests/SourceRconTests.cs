@@ -213,11 +213,11 @@ namespace Tests
 				return listener;
 			}
 			// As some servers do, an empty response value with the request's ID comes first.
-			TcpListener refusing = Listen(0);
+			TcpListener loginServer = Listen(0);
 			using var stop = new CancellationTokenSource();
 			var wrong = new SourceRconClient { ConnectWaitDelayMs = 0, LoginWaitDelayMs = 0 };
-			Task connecting = wrong.Connect(IPAddress.Loopback, ((IPEndPoint)refusing.LocalEndpoint).Port, "guess", stop.Token);
-			using (NetworkStream server = (await refusing.AcceptTcpClientAsync()).GetStream())
+			Task connecting = wrong.Connect(IPAddress.Loopback, ((IPEndPoint)loginServer.LocalEndpoint).Port, "guess", stop.Token);
+			using (NetworkStream server = (await loginServer.AcceptTcpClientAsync()).GetStream())
 			{
 				SourceRconPacket auth = Net.Read(server);
 				Net.Write(server, PacketType.Response_Value, "", auth.ID);
@@ -226,7 +226,7 @@ namespace Tests
 				Assert.False(wrong.StartupCheck);
 			}
 			stop.Cancel();
-			refusing.Stop();
+			loginServer.Stop();
 
 			// A refused connection is retried with the caller's token, so cancelling it stops the retries.
 			int port = Net.FreePort();
