@@ -112,10 +112,10 @@ namespace RCONPlugin {
 
                 public RCONRequest(IPEndPoint remoteEndPoint, string UserAgent) {
                     RemoteEndPoint = remoteEndPoint;
-                    Dictionary<string, string> threaddict = new Dictionary<string, string>();
-                    threaddict.Add("User-Agent", UserAgent);
-                    threaddict.Add("X-Forwarded-For", remoteEndPoint.Address.ToString());
-                    Headers = threaddict;
+                    Dictionary<string, string> headers = new Dictionary<string, string>();
+                    headers.Add("User-Agent", UserAgent);
+                    headers.Add("X-Forwarded-For", remoteEndPoint.Address.ToString());
+                    Headers = headers;
                 }
             }
         }

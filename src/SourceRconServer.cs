@@ -113,8 +113,8 @@ namespace RCONPlugin
 			{
 				return;
 			}
-			TcpClient callback = (result.AsyncState as TcpListener).EndAcceptTcpClient(result);
-			NetworkStream inputStream = callback.GetStream();
+			TcpClient client = (result.AsyncState as TcpListener).EndAcceptTcpClient(result);
+			NetworkStream inputStream = client.GetStream();
 			System.IO.Stream ReadStream = inputStream; // Only switches in RCONS
 			// The next accept is started before this callback enters its blocking read loop, so
 			// several clients are served at the same time.
@@ -126,12 +126,12 @@ namespace RCONPlugin
 			{
 				// Each construction takes a new ClientID from the session counter, so a collision
 				// simply retries with the next number.
-				session = new RconClientSession(inputStream, callback, callback.Client.RemoteEndPoint as IPEndPoint);
+				session = new RconClientSession(inputStream, client, client.Client.RemoteEndPoint as IPEndPoint);
 			} while (!Sessions.TryAdd(session.ClientID, session));
 
 			try
 			{
-				while (callback.Connected && listening)
+				while (client.Connected && listening)
 				{
 					var lenBuf = new byte[4];
 					try
@@ -149,7 +149,7 @@ namespace RCONPlugin
 					// Anything above 256 KiB closes the connection without a reply.
 					if (len > MaxPacketLen) // max packet size
 					{
-						callback.Close();
+						client.Close();
 						return;
 					}
 					byte[] buffer = new byte[len];
@@ -194,9 +194,9 @@ namespace RCONPlugin
 				// the dictionary and stops receiving broadcasts.
 				session.End();
 				Sessions.TryRemove(session.ClientID, out session);
-				if (callback.Connected)
+				if (client.Connected)
 				{
-					callback.Close();
+					client.Close();
 				}
 			}
 		}
