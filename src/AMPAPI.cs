@@ -57,8 +57,7 @@ namespace RCONPlugin
 
             public async Task<JToken> SendConsoleMessage(string message)
             {
-                var jtoken = await remote.GetResponseDynamic("Core", "SendConsoleMessage", new { message });
-                return jtoken;
+                return await remote.GetResponseDynamic("Core", "SendConsoleMessage", new { message });
             }
         }
     }

@@ -141,19 +141,15 @@ namespace RCONPlugin
 
                         // multi-part messages are possible
                         var body = reader.ReadBytes(data.Length - (int)reader.BaseStream.Position);
-                        var body2 = Encoding.ASCII.GetString(body);
 
                         result.Type = PacketType.CommandSend;
                         result.ID = id;
-                        result.Body = body2;
+                        result.Body = Encoding.ASCII.GetString(body);
                         break;
                     case 0x02:
-                        var id2 = reader.ReadByte();
                         result.Type = PacketType.Message;
-                        result.ID = id2;
-                        var body3 = reader.ReadBytes(data.Length - (int)reader.BaseStream.Position);
-                        var body4 = Encoding.ASCII.GetString(body3);
-                        result.Body = body4;
+                        result.ID = reader.ReadByte();
+                        result.Body = Encoding.ASCII.GetString(reader.ReadBytes(data.Length - (int)reader.BaseStream.Position));
                         break;
 
                     default:

@@ -221,7 +221,7 @@ namespace RCONPlugin {
                     Password = Password,
                     PacketType = GoldSrcRconPacket.PacketTypes.rcon,
                     Challenge = Challenge
-                }.GetBytes(); ;
+                }.GetBytes();
 
                 log.Debug($"GoldSrc RCON sending message: {Message}");
                 log.Debug($"GoldSrc RCON sending message buffer: {message}");

@@ -33,7 +33,7 @@ namespace RCONPlugin {
         public static byte[] GetMessage(string Body, string Password, PacketTypes PacketType, string Challenge) {
             // Format: "A01_00000668 65 6C 70 00" -> "help"
             byte[] messageContent = Encoding.ASCII.GetBytes($"{PacketType} {Challenge} \"{Password}\" {Body}");
-            byte[] returnBytes = new byte[messageContent.Length + 5L]; // 4 + 1;
+            byte[] returnBytes = new byte[messageContent.Length + 5]; // 4 + 1
 
             using (BinaryWriter bw = new BinaryWriter(new MemoryStream(returnBytes))) {
                 //write 0xFF 0xFF 0xFF 0xFF
@@ -53,8 +53,8 @@ namespace RCONPlugin {
 
         public static byte[] GetMessageChallenge(PacketTypes PacketType, string Challenge) {
             // Format: "A00_000000FF00FFFFFFFF6368616C6C656E6765207263" -> "challenge rcon"
-            byte[] messageContent = Encoding.ASCII.GetBytes($"challenge rcon");
-            byte[] returnBytes = new byte[messageContent.Length + 5L]; // 4 + 1;
+            byte[] messageContent = Encoding.ASCII.GetBytes("challenge rcon");
+            byte[] returnBytes = new byte[messageContent.Length + 5]; // 4 + 1
 
             using (BinaryWriter bw = new BinaryWriter(new MemoryStream(returnBytes))) {
                 //write 0xFF 0xFF 0xFF 0xFF

@@ -24,7 +24,7 @@ namespace RCONPlugin {
         public static byte[] GetMessage(string Body, string Password, PacketTypes PacketType) {
             // Format: "FF FF FF FF 72 63 6F 6E 20 70 61 73 73 77 6F 72 64 20 63 6F 6D 6D 61 6E 64 00" -> "rcon password command"
             byte[] messageContent = Encoding.ASCII.GetBytes($"{PacketType} {Password} {Body}");
-            byte[] returnBytes = new byte[messageContent.Length + 5L]; // 4 + 1;
+            byte[] returnBytes = new byte[messageContent.Length + 5]; // 4 + 1
 
             using (BinaryWriter bw = new BinaryWriter(new MemoryStream(returnBytes))) {
                 // write quake connectionless prefix
