@@ -7,13 +7,13 @@ namespace RCONPlugin {
 	/// <summary> Defines the required member signature of an RCON client instance </summary>
 	public interface IRconClient {
 		/// <summary> Connects to the specified RCON server </summary>
-		/// <param name="Hostname"> Server to connect to </param>
-		/// <param name="Port"> Port to connect to </param>
-		/// <param name="Password"> Password to attempt login with </param>
+		/// <param name="hostname"> Server to connect to </param>
+		/// <param name="port"> Port to connect to </param>
+		/// <param name="password"> Password to attempt login with </param>
 		/// <param name="startupCancelToken"> Cancellation token used to cancel the process </param>
 		Task Connect(IPAddress hostname, int port, string password, CancellationToken startupCancelToken, string username = "");
 		/// <summary> Whether the client is currently connected to the remote host and is not null </summary>
-		/// <remarks> This is used as an external wonitoring system, it does not indicate that the client is fully functional </remarks>
+		/// <remarks> This is used as an external monitoring system, it does not indicate that the client is fully functional </remarks>
 		bool Connected { get; }
 		/// <summary> Whether initial startup has been completed without throwing an exception </summary>
 		/// <remarks> Used in conjunction with <see cref="Connected"/> to determine if the client is fully functional </remarks>
